@@ -308,7 +308,7 @@ public class PlmAutoCadPlugin : IExtensionApplication
 
     /// <summary>
     /// Reads the listed drawings and sends the result to a second local port, 23458, not the 23457
-    /// used by SocketManager.
+    /// used by SocketCommonManager.
     /// </summary>
     [CommandMethod("ReadDwgFiles")]   //导出dwg文件数据
     public void ReadDwgFiles()

@@ -4,7 +4,6 @@ using GrxCAD.DatabaseServices;
 using GrxCAD.Geometry;
 using GrxCAD.EditorInput;
 using GrxCAD.Runtime;
-using GrxCAD.GraphicsInterface;
 using GrxCAD.ApplicationServices;
 using System.Windows.Forms;
 using Kingdee.K3.PLM.Integration.Common.Common;
@@ -148,7 +147,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
         /// gives 0, not errOut, because Convert treats null as zero. Parsing uses the current
         /// culture.
         /// </summary>
-        public static double TryToDouble(string Value, double errOut)
+        public static double TryToDouble(string Value, double errOut = 0)
         {
             double result = errOut;
             try
@@ -164,7 +163,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
         /// <summary>
         /// Text with a fraction such as "3.5" is not an Int32 string, so it gives errOut.
         /// </summary>
-        public static int TryToInt(string Value, int errOut)
+        public static int TryToInt(string Value, int errOut = 0)
         {
             int result = errOut;
             try

@@ -1,7 +1,5 @@
 using GrxCAD.DatabaseServices;
 using GrxCAD.Geometry;
-using GrxCAD.Runtime.Interop;
-using Kingdee.K3.PLM.Integration.AutoCAD.UI;
 
 namespace Kingdee.K3.PLM.Integration.AutoCAD.Form
 {

@@ -8,12 +8,12 @@ using Kingdee.K3.PLM.Integration.Common.Common;
 /// Wraps one loopback TCP link to the desktop client and starts that client when nothing is
 /// listening yet.
 /// </summary>
-public class SocketManager
+public class SocketCommonManager
 {
     public TCPClient TcpClient;
     public CloudClientManager _cloudClientManager;
 	public int _processid =-1;
-	public SocketManager()
+	public SocketCommonManager()
     {
 		_cloudClientManager = new CloudClientManager();
 	}

@@ -57,7 +57,6 @@ namespace GrxCAD.DatabaseServices
             this.ids = ids.ToList();
         }
 
-        public int Count => ids.Count;
         public IEnumerator<ObjectId> GetEnumerator() => ids.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -122,8 +121,8 @@ namespace GrxCAD.DatabaseServices
             EndPoint = end;
         }
 
-        public Point3d StartPoint { get; set; }
-        public Point3d EndPoint { get; set; }
+        public Point3d StartPoint { get; }
+        public Point3d EndPoint { get; }
         public override Extents3d? Bounds => Extents3d.Of(Points);
         internal override IEnumerable<Point3d> Points => new[] { StartPoint, EndPoint };
     }
@@ -193,8 +192,6 @@ namespace GrxCAD.DatabaseServices
         {
             this.owner = owner;
         }
-
-        public int Count => items.Count(a => !a.IsErased);
 
         /// <summary>The owning reference must already be in a database.</summary>
         public ObjectId AppendAttribute(AttributeReference attribute)

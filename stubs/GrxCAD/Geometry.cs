@@ -21,8 +21,6 @@ namespace GrxCAD.Geometry
 
         public static Point3d operator *(Point3d p, double s) => new Point3d(p.X * s, p.Y * s, p.Z * s);
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
-
-        public override string ToString() => "(" + X + "," + Y + "," + Z + ")";
     }
 
     public struct Vector3d

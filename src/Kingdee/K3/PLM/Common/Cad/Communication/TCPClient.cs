@@ -15,7 +15,6 @@ namespace Kingdee.K3.PLM.Common.Cad.Communication
     public class TCPClient : IDisposable
     {
         private Socket socket;
-        private readonly object sendLock = new object();
 
         public event EventHandler<SocketEventArgs> SendCompleted;
         public event EventHandler<SocketEventArgs> ReceiveCompleted;
@@ -48,11 +47,8 @@ namespace Kingdee.K3.PLM.Common.Cad.Communication
 
         public void Send(byte[] data)
         {
-            lock (this.sendLock)
-            {
-                this.socket.Send(BitConverter.GetBytes(data.Length));
-                this.socket.Send(data);
-            }
+            this.socket.Send(BitConverter.GetBytes(data.Length));
+            this.socket.Send(data);
             this.SendCompleted?.Invoke(this, new SocketEventArgs(data));
         }
 

@@ -68,11 +68,11 @@ public class SocketCommonManager
 
     }
     /// <summary>
-    /// Each completed send disposes the shared client, so a second send on the same instance needs
-    /// SocketConnect to run again first.
+    /// Each completed send disposes the client that sent it, so a second send on the same instance
+    /// needs SocketConnect to run again first.
     /// </summary>
     public void TcpClient_SendCompleted(object sender, SocketEventArgs e)
     {
-        this.TcpClient.Dispose();
+        (sender as TCPClient)?.Dispose();
     }
 }

@@ -82,6 +82,15 @@ namespace GrxCAD.DatabaseServices
         public ResultBuffer XData { get; set; }
 
         public void UpgradeOpen() => IsWriteEnabled = true;
+
+        /// <summary>A copy outside the database.</summary>
+        public object Clone()
+        {
+            var copy = (DBObject)MemberwiseClone();
+            copy.Handle = 0;
+            return copy;
+        }
+
         public void Erase() => IsErased = true;
         public void Dispose() { }
     }

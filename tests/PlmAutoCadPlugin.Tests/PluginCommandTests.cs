@@ -112,7 +112,7 @@ public class PluginCommandTests
         CommBase.AddDicData(CommBase.DicBomData, User, new CadDataModel { CadDataStructs = rows });
         new PlmAutoCadPlugin().UpdateBomData();
 
-        var placed = TestDrawing.Refs(doc, "CAD_BOM");
+        var placed = TestDrawing.Refs(doc, "CAD_BOM").Skip(1).ToList();
         var name = TestDrawing.Atts(placed[0])["名称"];
         Assert.Equal("ABCDEFGHIJKLMNOPQRST", name.TextString);
         Assert.Equal(40 / (3.5 * 0.767 * 20), name.WidthFactor, 6);
@@ -132,7 +132,7 @@ public class PluginCommandTests
         string output = TestDrawing.CommandLineOutput(() => new PlmAutoCadPlugin().UpdateBomData());
 
         Assert.Equal("不允许删除或者新增明细！\n", output);
-        Assert.Equal("轴", TestDrawing.Text(TestDrawing.Refs(doc, "CAD_BOM")[0], "名称"));
+        Assert.Equal("轴", TestDrawing.Text(TestDrawing.Refs(doc, "CAD_BOM")[1], "名称"));
     }
 
     [Fact]
@@ -159,7 +159,7 @@ public class PluginCommandTests
         Assert.Equal("", output);
         var logged = JsonConvert.DeserializeObject<CadDataModel>(File.ReadAllLines(log).Last());
         Assert.Equal(CadCommand.GCADDwgBomSave, logged.CadCommand);
-        Assert.Equal(new[] { "序号", "1", "2", "3" }, logged.CadDataStructs.Select(r => r.DicPropertyInfos["序号"]));
-        Assert.Equal(new[] { "轴", "螺栓", "垫圈" }, TestDrawing.Refs(doc, "CAD_BOM").Select(br => TestDrawing.Text(br, "名称")));
+        Assert.Equal(new[] { "序号", "1", "2", "3" }, logged.CadDataStructs.Select(r => r.DicPropertyInfos["NO"]));
+        Assert.Equal(new[] { "名称", "轴", "螺栓", "垫圈" }, TestDrawing.Refs(doc, "CAD_BOM").Select(br => TestDrawing.Text(br, "名称")));
     }
 }

@@ -112,6 +112,23 @@ public class SocketJobTests
         }
     }
 
+    [Fact]
+    public void SocketConnect_AgainBeforeAnEarlierSendCompletes_TheSendDisposesOnlyItsOwnClient()
+    {
+        TestDrawing.OpenStandard();
+        using (var client = new FakeClient())
+        {
+            var manager = new BehindCheck();
+            manager.SocketConnect();
+            var earlier = manager.TcpClient;
+            manager.SocketConnect();
+            earlier.Send(new byte[] { 1 });
+
+            Assert.False(earlier.IsConnected);
+            Assert.True(manager.TcpClient.IsConnected);
+        }
+    }
+
     [Theory]
     [InlineData(CadCommand.GCADCheckIn)]
     [InlineData(CadCommand.GCADImprot)]
@@ -126,7 +143,7 @@ public class SocketJobTests
             Assert.Equal((command, true), (request.CadCommand, request.IsGenerateVirtualName));
             var title = request.CadDataStructs[0];
             Assert.Equal(("HC-001", "drawing.dwg"), (title.DicPropertyInfos["图号"], title.FileName));
-            Assert.Equal(new[] { "1", "2", "3" }, request.CadDataStructs.Skip(1).Select(r => r.DicPropertyInfos["序号"]));
+            Assert.Equal(new[] { "1", "2", "3" }, request.CadDataStructs.Skip(1).Select(r => r.DicPropertyInfos["NO"]));
             Assert.Equal(request.CadDataStructs.Skip(1).Select(r => r.Id), title.Child.Select(c => c.ChildId));
             Assert.Equal(new[] { 1, 2, 3 }, title.Child.Select(c => c.Seq));
             Assert.Equal("_qsave ", NextCommand());
@@ -168,9 +185,9 @@ public class SocketJobTests
             Assert.Equal("UpdateBomData ", NextCommand());
             new PlmAutoCadPlugin().UpdateBomData();
 
-            Assert.Equal(new[] { "序号", "1", "2", "3" }, request.CadDataStructs.Select(r => r.DicPropertyInfos["序号"]));
+            Assert.Equal(new[] { "序号", "1", "2", "3" }, request.CadDataStructs.Select(r => r.DicPropertyInfos["NO"]));
             Assert.Equal(("8", "20", "300,60", ""), (layout["明细表行高(*)"], layout["第二列起始行"], layout["第二列插入点"], layout["第三列起始行"]));
-            Assert.Equal("6", TestDrawing.Text(TestDrawing.Refs(doc, "CAD_BOM")[2], "数量"));
+            Assert.Equal("6", TestDrawing.Text(TestDrawing.Refs(doc, "CAD_BOM")[3], "数量"));
         }
     }
 
@@ -231,7 +248,7 @@ public class SocketJobTests
     [Fact]
     public void AddFilesReply_QueuesReadDwgFiles_WhichSendsTheDrawingsTo23458()
     {
-        string path = TestDrawing.Write(TestDrawing.Blocks(), TestDrawing.Model(TestDrawing.Title(), TestDrawing.Row(1, "轴", "2")), "a.dwg");
+        string path = TestDrawing.Write(TestDrawing.Blocks(), TestDrawing.Model(TestDrawing.Title(), TestDrawing.Header(), TestDrawing.Row(1, "轴", "2")), "a.dwg");
         TestDrawing.OpenStandard();
         using (var client = new FakeClient())
         using (var answer = new FakeClient(23458))

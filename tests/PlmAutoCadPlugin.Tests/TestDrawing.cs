@@ -27,29 +27,35 @@ internal static class TestDrawing
         [bom] = new
         {
             Lines = new[] { new double[] { 0, 0, 75, 0 }, new double[] { 0, 8, 75, 8 }, new double[] { 0, 0, 0, 8 }, new double[] { 15, 0, 15, 8 }, new double[] { 55, 0, 55, 8 }, new double[] { 75, 0, 75, 8 } },
-            Attributes = new[] { Def("序号", 5, 2), Def("名称", 20, 2), Def("数量", 60, 2) }
+            Attributes = new[] { Def("NO", 5, 2), Def("名称", 20, 2), Def("数量", 60, 2) }
         },
         ["CAD_INFO"] = new { Attributes = InfoTags.Select((t, i) => Def(t, 0, i * 5)) }
     };
 
-    public static object Ref(string block, double x, double y, params string[] tagsAndTexts) => new
+    public static object Ref(string block, double x, double y, params string[] tagsAndTexts) => ScaledRef(block, x, y, 1, tagsAndTexts);
+
+    public static object ScaledRef(string block, double x, double y, double scale, params string[] tagsAndTexts) => new
     {
         Block = block,
         Position = new[] { x, y },
+        Scale = scale,
         Attributes = Enumerable.Range(0, tagsAndTexts.Length / 2).Select(i => new { Tag = tagsAndTexts[2 * i], Text = tagsAndTexts[2 * i + 1] })
     };
 
     public static object Title(string title = "CAD_TITLE") => Ref(title, 200, 0, "图号", "HC-001", "名称", "支架");
 
-    public static object Row(int no, string name, string qty, string bom = "CAD_BOM") => Ref(bom, 200, 52 + 8 * no, "序号", no.ToString(), "名称", name, "数量", qty);
+    public static object Row(int no, string name, string qty, string bom = "CAD_BOM") => Ref(bom, 200, 52 + 8 * no, "NO", no.ToString(), "名称", name, "数量", qty);
+
+    /// <summary>The standard parts list's header row, which IsBomHeader knows by NO = 序号.</summary>
+    public static object Header() => Ref("CAD_BOM", 200, 52, "NO", "序号", "名称", "名称", "数量", "数量");
 
     public static object Info(params string[] texts) => Ref("CAD_INFO", 0, 0, InfoTags.Zip(texts, (t, v) => new[] { t, v }).SelectMany(p => p).ToArray());
 
     public static readonly object BomDictionary = new { HC_BOM_DIC = new Dictionary<string, object[][]> { ["1"] = new[] { new object[] { 1001, "HC_BOMRECORDER" }, new object[] { 1000, "名称" }, new object[] { 1000, "" }, new object[] { 1000, "轴" } } } };
 
-    /// <summary>Title, rows 轴, 螺栓, 垫圈 in model space, CAD_INFO with the given texts.</summary>
+    /// <summary>Title, header and rows 轴, 螺栓, 垫圈 in model space, CAD_INFO with the given texts.</summary>
     public static Document OpenStandard(params string[] info) =>
-        Open(Blocks(), Model(Title(), Row(1, "轴", "2"), Row(2, "螺栓", "4"), Row(3, "垫圈", "4"), Info(info)));
+        Open(Blocks(), Model(Title(), Header(), Row(1, "轴", "2"), Row(2, "螺栓", "4"), Row(3, "垫圈", "4"), Info(info)));
 
     public static Dictionary<string, object> Model(params object[] refs) => new Dictionary<string, object> { [BlockTableRecord.ModelSpace] = refs };
 
@@ -80,6 +86,10 @@ internal static class TestDrawing
         var record = (BlockTableRecord)table[space].GetObject(OpenMode.ForRead);
         return record.Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).OfType<BlockReference>().Where(br => br.Name == block).ToList();
     }
+
+    /// <summary>Each reference's 名称 text and position.</summary>
+    public static IEnumerable<(string, double, double)> Placed(Document doc, string block, string space = BlockTableRecord.ModelSpace) =>
+        Refs(doc, block, space).Select(br => (Text(br, "名称"), br.Position.X, br.Position.Y));
 
     public static Dictionary<string, AttributeReference> Atts(BlockReference br) =>
         br.AttributeCollection.Select(id => (AttributeReference)id.GetObject(OpenMode.ForRead)).ToDictionary(a => a.Tag);

@@ -32,9 +32,8 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
         public AutoCadManager()
         {
             // Block names come from the add-in settings only when IsCustomBlock is "1". Otherwise
-            // the fixed names CAD_BOM and CAD_TITLE are used. IsCustomBlock is set to true on both
-            // paths, so the non-custom header handling further down runs only if a caller sets the
-            // property to false later.
+            // the fixed names CAD_BOM and CAD_TITLE are used, and the parts list is a standard one
+            // whose header row the non-custom handling further down recognises.
             if (CadFileHelper.Get("IsCustomBlock", CadType.AutoCAD.ToString()) == "1")
             {
                 this.CadBom = CadFileHelper.Get("BOMBlockName", CadType.AutoCAD.ToString());
@@ -45,7 +44,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
             {
                 this.CadBom = "CAD_BOM";
                 this.CadTitle = "CAD_TITLE";
-                this.IsCustomBlock = true;
+                this.IsCustomBlock = false;
             }
             // When this is "1", the space is the paper-space layout that holds the title block.
             // Otherwise the space is model space. Every read and write below is limited to that
@@ -243,7 +242,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
         {
             DBObjectCollection objectCollection = new DBObjectCollection();
             // Explode returns new, non-database copies, so reading their bounds leaves the drawing
-            // unchanged.
+            // unchanged; they are disposed once measured.
             br.Explode(objectCollection);
             List<Line> ls = new List<Line>();
             List<AttributeDefinition> atts = new List<AttributeDefinition>();
@@ -267,6 +266,10 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                     if (!tmpDic.ContainsKey(attd.Tag))
                         tmpDic.Add(attd.Tag, Math.Abs(liner.Bounds.Value.MinPoint.X - linel.Bounds.Value.MinPoint.X));
                 }
+            }
+            for (int i = 0; i < objectCollection.Count; i++)
+            {
+                objectCollection[i].Dispose();
             }
             return tmpDic;
         }
@@ -349,12 +352,11 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                             {
                                 Xrecord xrecord = null;
 
-                                // The Xrecord lookup reads dicdata["序号"] directly. A data item
-                                // that carries only NO therefore throws KeyNotFoundException here,
-                                // the whole transaction is dropped, and the method returns false.
-                                if (resdic is DBDictionary && resdic.Contains(dicdata["序号"]))   
+                                // The Xrecord is keyed by the row number, which the item carries
+                                // under 序号 or NO as the row does.
+                                if (resdic is DBDictionary && resdic.Contains(nokey.ToString()))   
                                 {
-                                    xrecord = trans.GetObject(resdic.GetAt(dicdata["序号"]), OpenMode.ForWrite) as Xrecord;   
+                                    xrecord = trans.GetObject(resdic.GetAt(nokey.ToString()), OpenMode.ForWrite) as Xrecord;   
                                 }
 
                                 Dictionary<string, string> resDic = new Dictionary<string, string>();
@@ -382,9 +384,9 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                                         {
                                             attributeReference.UpgradeOpen();
                                         }
-                                        // Text is written only for tags that have a measured
-                                        // column width. A tag outside the separator grid keeps its
-                                        // old text, but it is still recorded for the Xrecord.
+                                        // The width factor is fitted only for tags that have a
+                                        // measured column width. A tag outside the separator grid
+                                        // takes the text as it is.
                                         if (widths.ContainsKey(attributeReference.Tag))
                                         {
                                             // The rendered length is estimated as height × 0.767 ×
@@ -397,10 +399,9 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                                             double nwidth = widths[attributeReference.Tag];
                                             if(olength>nwidth)
                                                 attributeReference.WidthFactor = nwidth / olength;
-
-                                            attributeReference.TextString = key;
                                         }
-                                        
+                                        attributeReference.TextString = key;
+
                                         resDic[attributeReference.Tag] = key;
                                     }
 
@@ -681,7 +682,8 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                             if (bounds.HasValue)
                             {
                                 var box3d = bounds.Value;
-                                height = box3d.MaxPoint.Y - box3d.MinPoint.Y;
+                                // The bounds are placed and scaled; the row height is the block's own.
+                                height = (box3d.MaxPoint.Y - box3d.MinPoint.Y) / br.ScaleFactors.Y;
                             }
                         }
                     }
@@ -969,8 +971,8 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
         {
             Dictionary<Dictionary<string, string>, Dictionary<string, object>> BomDictionary = new Dictionary<Dictionary<string, string>, Dictionary<string, object>>();
 
-            // The styles must be captured before ClearBomBlock erases the rows they come from. The
-            // stored AttributeReference objects are read again later, after their owners are gone.
+            // The styles must be captured before ClearBomBlock erases the rows they come from. They
+            // are kept as copies, so they can still be read after their owners are gone.
             Dictionary<ObjectId, Dictionary<string, object>> blockpropertywidth = GetBlockStyle(doc, this.CadBom, this.IsReadLayoutSpace);
             if (blockpropertywidth.Count == 0)
             {
@@ -1457,7 +1459,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
 
                             AttributeReference attributeReference = trans.GetObject(id, OpenMode.ForRead) as AttributeReference;
                             strValues[attributeReference.Tag] = attributeReference.TextString;
-                            strObjs[attributeReference.Tag.ToUpper()] = attributeReference;
+                            strObjs[attributeReference.Tag.ToUpper()] = attributeReference.Clone();
                         }
                         properyNames.Add(strValues, strObjs);
                         break;
@@ -1547,7 +1549,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                         foreach (ObjectId id in attributes)
                         {
                             AttributeReference attributeReference = trans.GetObject(id, OpenMode.ForRead) as AttributeReference;
-                            strValues[attributeReference.Tag.ToUpper()] = attributeReference;
+                            strValues[attributeReference.Tag.ToUpper()] = attributeReference.Clone();
                         }
                         properyNames.Add(brkey, strValues);
                     }

@@ -178,11 +178,11 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                         CadCommand = CadCommand.BomEdit
                     };
                     var datas = AutoCadManager.GetBomData(Application.DocumentManager.MdiActiveDocument.Database);
-                    // Without a parts-list block there is nothing to edit. The throw lands in the
-                    // catch below, so nothing is written to the command line.
+                    // Without a parts-list block there is nothing to edit, and the user is told so.
                     if (datas.Count == 0)
                     {
-                        throw new Exception($"无法获取明细表信息！可能不存在{AutoCadManager.CadBom}块！");
+                        CommBase.WriteMessage($"无法获取明细表信息！可能不存在{AutoCadManager.CadBom}块！");
+                        return;
                     }
                     cadDataModel.CadDataStructs = datas;
                     #region 获取配置明细表行高行宽

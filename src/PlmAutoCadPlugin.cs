@@ -68,12 +68,12 @@ public class PlmAutoCadPlugin : IExtensionApplication
             menu.AddMenuItem(menu.Count+1, "导入文档(&W)", "ImportDoc ");
             menu.AddSeparator(menu.Count+1);
 
-            GcadVbaLib.GcadPopupMenu paperMunu = menu.AddSubMenu(menu.Count+1, "图纸设置(&S)");
-            paperMunu.AddMenuItem(paperMunu.Count+1, "A0标准图幅(&U)", "ShowA0 ");
-            paperMunu.AddMenuItem(paperMunu.Count+1, "A1标准图幅(&V)", "ShowA1 ");
-            paperMunu.AddMenuItem(paperMunu.Count+1, "A2标准图幅(&X)", "ShowA2 ");
-            paperMunu.AddMenuItem(paperMunu.Count+1, "A3标准图幅(&Y)", "ShowA3 ");
-            paperMunu.AddMenuItem(paperMunu.Count+1, "A4标准图幅(&Z)", "ShowA4 ");
+            GcadVbaLib.GcadPopupMenu paperMenu = menu.AddSubMenu(menu.Count+1, "图纸设置(&S)");
+            paperMenu.AddMenuItem(paperMenu.Count+1, "A0标准图幅(&U)", "ShowA0 ");
+            paperMenu.AddMenuItem(paperMenu.Count+1, "A1标准图幅(&V)", "ShowA1 ");
+            paperMenu.AddMenuItem(paperMenu.Count+1, "A2标准图幅(&X)", "ShowA2 ");
+            paperMenu.AddMenuItem(paperMenu.Count+1, "A3标准图幅(&Y)", "ShowA3 ");
+            paperMenu.AddMenuItem(paperMenu.Count+1, "A4标准图幅(&Z)", "ShowA4 ");
             menu.AddSeparator(menu.Count+1);
 
             menu.AddMenuItem(menu.Count+1, "填写标题栏(&A)", "ShowTitleEdit ");

@@ -113,7 +113,7 @@ public class AutoCadManagerTests
             var manager = new AutoCadManager();
             string space = null;
 
-            manager.GetSpeaceNameAndObjecid(doc.Database, ref space);
+            manager.GetSpaceNameAndObjectId(doc.Database, ref space);
 
             Assert.Equal("*Paper_Space1", space);
             Assert.Equal("LAYOUT", manager.GetTitleData(doc.Database, doc.Name).DicPropertyInfos["图号"]);

@@ -115,11 +115,11 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
         /// In custom mode the first entry returned is the tag-to-tag template row. Callers that
         /// want only the real parts rows drop index 0.
         /// </summary>
-        public  List<CadDataStruct> GetBomData(Database batabase)
+        public  List<CadDataStruct> GetBomData(Database database)
         {
             // Returns an empty list, rather than throwing, when there are no parts-list rows.
             // GetBlockData can still throw, though, when the title block is missing.
-            var bomData = this.GetBlockData(batabase, this.CadBom);
+            var bomData = this.GetBlockData(database, this.CadBom);
             if (bomData.Count == 0)
             {
                 return new List<CadDataStruct>();
@@ -160,8 +160,8 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
             {
                 return true;
             }
-            string speaceName = string.Empty;
-            ObjectId speaceobjid = GetSpeaceNameAndObjecid(doc.Database, ref speaceName);
+            string spaceName = string.Empty;
+            ObjectId spaceObjID = GetSpaceNameAndObjectId(doc.Database, ref spaceName);
             Database db = doc.Database;
             try
 
@@ -188,7 +188,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                         {
                             BlockReference blockreference = trans.GetObject(blockreferenceID, OpenMode.ForWrite) as BlockReference;
                             //过滤已删除的块
-                            if (blockreference == null || blockreference.BlockName.ToUpper() != speaceName.ToUpper())
+                            if (blockreference == null || blockreference.BlockName.ToUpper() != spaceName.ToUpper())
                             {
                                 continue;
                             }
@@ -282,8 +282,8 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
             {
                 return true;
             }
-            string speaceName = string.Empty;
-            ObjectId speaceobjid = GetSpeaceNameAndObjecid(doc.Database, ref speaceName);
+            string spaceName = string.Empty;
+            ObjectId spaceObjID = GetSpaceNameAndObjectId(doc.Database, ref spaceName);
             Database db = doc.Database;
             try
 
@@ -321,7 +321,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                         {
                             BlockReference blockreference = trans.GetObject(blockreferenceID, OpenMode.ForWrite) as BlockReference;
                             //过滤已删除的块
-                            if (blockreference == null || blockreference.BlockName.ToUpper() != speaceName.ToUpper())
+                            if (blockreference == null || blockreference.BlockName.ToUpper() != spaceName.ToUpper())
                             {
                                 continue;
                             }
@@ -502,13 +502,13 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
         /// </summary>
         public Dictionary<ObjectId, Dictionary<string, string>> GetBlockData(Database database, string blockName)
         {
-            Dictionary<ObjectId, Dictionary<string, string>> properyNames = new Dictionary<ObjectId, Dictionary<string, string>>();
-            string speaceName = string.Empty;
-            ObjectId speaceObjID = GetSpeaceNameAndObjecid(database, ref speaceName);
+            Dictionary<ObjectId, Dictionary<string, string>> propertyNames = new Dictionary<ObjectId, Dictionary<string, string>>();
+            string spaceName = string.Empty;
+            ObjectId spaceObjID = GetSpaceNameAndObjectId(database, ref spaceName);
 
             // A null space id means the title block is missing from the block table. This throws
             // for any block name, and the message always names the title block.
-            if (speaceObjID.IsNull)
+            if (spaceObjID.IsNull)
             {
                 throw new Exception("无法获取信息！可能不存在" + this.CadTitle + "块！");
             }
@@ -524,9 +524,9 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                 {
                     return new Dictionary<ObjectId, Dictionary<string, string>>();
                 }
-                if (speaceObjID.IsNull)
-                    speaceObjID = table[val];
-                BlockTableRecord blockTableRecord = (BlockTableRecord)trans.GetObject(speaceObjID, OpenMode.ForRead, false);
+                if (spaceObjID.IsNull)
+                    spaceObjID = table[val];
+                BlockTableRecord blockTableRecord = (BlockTableRecord)trans.GetObject(spaceObjID, OpenMode.ForRead, false);
 
                 bool ishead = false;
                 bool isfirst = false;
@@ -548,7 +548,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                         {
                             continue;
                         }
-                        if (br.BlockName.ToUpper() != speaceName.ToUpper())
+                        if (br.BlockName.ToUpper() != spaceName.ToUpper())
                         {
                             continue;
                         }
@@ -591,7 +591,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                             }
                             // The template key is the null ObjectId. A second call in the same
                             // loop would throw on the duplicate key, which isfirst prevents.
-                            properyNames.Add(new ObjectId(IntPtr.Zero), attdemo);
+                            propertyNames.Add(new ObjectId(IntPtr.Zero), attdemo);
 
                             var bounds = br.Bounds;
                             if (bounds.HasValue)
@@ -612,7 +612,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                             strValues[attributeReference.Tag.Trim()] = attributeReference.TextString.Trim();
 
                         }
-                        properyNames.Add(brkey, strValues);
+                        propertyNames.Add(brkey, strValues);
                         if (blockName == this.CadTitle)
                         {
                             break;
@@ -626,18 +626,18 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
 
                 trans.Commit();
             }
-            return properyNames;
+            return propertyNames;
         }
 
         //读取明细表行高
         public double GetBomHeight(Database database)
         {
             double height = 8;
-            string speaceName = string.Empty;
+            string spaceName = string.Empty;
             string blockName = this.CadBom;
-            ObjectId speaceObjID = GetSpeaceNameAndObjecid(database, ref speaceName);
+            ObjectId spaceObjID = GetSpaceNameAndObjectId(database, ref spaceName);
 
-            if (speaceObjID.IsNull)
+            if (spaceObjID.IsNull)
             {
                 return height;
             }
@@ -652,9 +652,9 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                     return height;
                 }
                 // Never true here, because a null id has already returned.
-                if (speaceObjID.IsNull)
-                    speaceObjID = table[val];
-                BlockTableRecord blockTableRecord = (BlockTableRecord)trans.GetObject(speaceObjID, OpenMode.ForRead, false);
+                if (spaceObjID.IsNull)
+                    spaceObjID = table[val];
+                BlockTableRecord blockTableRecord = (BlockTableRecord)trans.GetObject(spaceObjID, OpenMode.ForRead, false);
 
 
                 foreach (ObjectId objId in blockTableRecord)
@@ -671,7 +671,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                         {
                             continue;
                         }
-                        if (br.BlockName.ToUpper() != speaceName.ToUpper())
+                        if (br.BlockName.ToUpper() != spaceName.ToUpper())
                         {
                             continue;
                         }
@@ -702,13 +702,13 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
         /// Picks the space to work in, based on where the title block sits. In layout mode this is
         /// the owner of the first title reference whose owner name is like the paper-space name.
         /// Otherwise it is model space. The return value is the null ObjectId when the title block
-        /// is not defined, or when no title reference is found in paper space; speaceName is then
+        /// is not defined, or when no title reference is found in paper space; spaceName is then
         /// empty.
         /// </summary>
-        public ObjectId GetSpeaceNameAndObjecid(Database database, ref string speaceName)
+        public ObjectId GetSpaceNameAndObjectId(Database database, ref string spaceName)
         {
             ObjectId temp = new ObjectId();
-            speaceName = "";
+            spaceName = "";
             using (Transaction trans = database.TransactionManager.StartTransaction())
             {
                 BlockTable table = database.BlockTableId.GetObject(OpenMode.ForRead, false) as BlockTable;
@@ -722,21 +722,21 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                         {
                             BlockReference blockref = trans.GetObject(blockreferenceid, OpenMode.ForRead) as BlockReference;
                             if (blockref != null && CommBase.IsLikeString(blockref.BlockName, BlockTableRecord.PaperSpace)) {
-                                speaceName = blockref.BlockName;
+                                spaceName = blockref.BlockName;
                                 break;
                             }
                         }
                     }
                     else
                     {
-                        speaceName = BlockTableRecord.ModelSpace;
+                        spaceName = BlockTableRecord.ModelSpace;
                     }
                     foreach (ObjectId id in table)
                     {
                         BlockTableRecord block = trans.GetObject(id, OpenMode.ForRead) as BlockTableRecord;
                         // Space names are matched ignoring case against every block table record,
                         // so the id returned is the record of that layout.
-                        if (block != null && speaceName.ToUpper() == block.Name.ToUpper())
+                        if (block != null && spaceName.ToUpper() == block.Name.ToUpper())
                         {
                             temp = block.ObjectId;
                             break;
@@ -751,10 +751,10 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
         /// <summary>
         /// 获取指定块所在的布局空间名称
         /// </summary>
-        public ObjectId GetSpeaceNameAndObjecid(Database database, string blockName, ref string speaceName)
+        public ObjectId GetSpaceNameAndObjectId(Database database, string blockName, ref string spaceName)
         {
             ObjectId temp = new ObjectId();
-            speaceName = "";
+            spaceName = "";
             using (Transaction trans = database.TransactionManager.StartTransaction())
             {
                 BlockTable table = database.BlockTableId.GetObject(OpenMode.ForRead, false) as BlockTable;
@@ -768,19 +768,19 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                         {
                             BlockReference blockref = trans.GetObject(blockreferenceid, OpenMode.ForRead) as BlockReference;
                             if (blockref != null && CommBase.IsLikeString(blockref.BlockName, BlockTableRecord.PaperSpace)) {
-                                speaceName = blockref.BlockName;
+                                spaceName = blockref.BlockName;
                                 break;
                             }
                         }
                     }
                     else
                     {
-                        speaceName = BlockTableRecord.ModelSpace;
+                        spaceName = BlockTableRecord.ModelSpace;
                     }
                     foreach (ObjectId id in table)
                     {
                         BlockTableRecord block = trans.GetObject(id, OpenMode.ForRead) as BlockTableRecord;
-                        if (block != null && speaceName.ToUpper() == block.Name.ToUpper())
+                        if (block != null && spaceName.ToUpper() == block.Name.ToUpper())
                         {
                             temp = block.ObjectId;
                             break;
@@ -831,14 +831,14 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
         public InfoBlock GetCadInfoBlock(Document doc)
         {
             InfoBlock res = new InfoBlock();
-            string speaceName = string.Empty;
+            string spaceName = string.Empty;
             Database db = doc.Database;
-            ObjectId speaceobjid = GetSpeaceNameAndObjecid(doc.Database, ref speaceName);
+            ObjectId spaceObjID = GetSpaceNameAndObjectId(doc.Database, ref spaceName);
             try
             {
                 using (Transaction trans = db.TransactionManager.StartTransaction())
                 {
-                    BlockTableRecord spaceRecord = (BlockTableRecord)trans.GetObject(speaceobjid, OpenMode.ForRead, false);
+                    BlockTableRecord spaceRecord = (BlockTableRecord)trans.GetObject(spaceObjID, OpenMode.ForRead, false);
                     foreach (ObjectId objId in spaceRecord)
                     {
                         DBObject obj = trans.GetObject(objId, OpenMode.ForRead);
@@ -851,7 +851,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                         {
                             continue;
                         }
-                        if (br.BlockName.ToUpper() != speaceName.ToUpper())
+                        if (br.BlockName.ToUpper() != spaceName.ToUpper())
                         {
                             continue;
                         }
@@ -1322,8 +1322,8 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
         /// </summary>
         public ObjectId InsertBlock(Document doc, string blockName, Point3d insertPoint, double scaleVal)
         {
-            string speaceName = string.Empty;
-            ObjectId speaceobjid = GetSpeaceNameAndObjecid(doc.Database, ref speaceName);
+            string spaceName = string.Empty;
+            ObjectId spaceObjID = GetSpaceNameAndObjectId(doc.Database, ref spaceName);
             Database db = doc.Database;
             ObjectId returnID = new ObjectId();
             try
@@ -1341,16 +1341,16 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
 
                         BlockTableRecord btr = acTrans.GetObject(table[val], OpenMode.ForRead) as BlockTableRecord;
 
-                        if (speaceobjid.ToString().ToUpper() == "(0)")
+                        if (spaceObjID.ToString().ToUpper() == "(0)")
                         {
-                            speaceobjid = db.CurrentSpaceId;
+                            spaceObjID = db.CurrentSpaceId;
                         }
 
                         BlockReference newBr = new BlockReference(insertPoint, table[val])
                         {
                             ScaleFactors = new Scale3d(scaleVal, scaleVal, scaleVal)
                         };
-                        BlockTableRecord owner = acTrans.GetObject(speaceobjid, OpenMode.ForWrite) as BlockTableRecord;
+                        BlockTableRecord owner = acTrans.GetObject(spaceObjID, OpenMode.ForWrite) as BlockTableRecord;
                         returnID = owner.AppendEntity(newBr);
                         acTrans.AddNewlyCreatedDBObject(newBr, true);
                         BlockTableRecordEnumerator blockenu = btr.GetEnumerator();
@@ -1417,10 +1417,10 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
         /// </summary>
         public Dictionary<Dictionary<string, string>, Dictionary<string, object>> GetBOMHeaderData(Document doc, string blockName, bool IsLayout)
         {
-            string speaceName = string.Empty;
+            string spaceName = string.Empty;
             Database database = doc.Database;
-            ObjectId speaceObjID = GetSpeaceNameAndObjecid(doc.Database, ref speaceName);
-            Dictionary<Dictionary<string, string>, Dictionary<string, object>> properyNames = new Dictionary<Dictionary<string, string>, Dictionary<string, object>>();
+            ObjectId spaceObjID = GetSpaceNameAndObjectId(doc.Database, ref spaceName);
+            Dictionary<Dictionary<string, string>, Dictionary<string, object>> propertyNames = new Dictionary<Dictionary<string, string>, Dictionary<string, object>>();
             try
             {
                 using (Transaction trans = database.TransactionManager.StartTransaction())
@@ -1432,7 +1432,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                     {
                         return new Dictionary<Dictionary<string, string>, Dictionary<string, object>>();
                     }
-                    BlockTableRecord blockTableRecord = (BlockTableRecord)trans.GetObject(speaceObjID, OpenMode.ForRead, false);
+                    BlockTableRecord blockTableRecord = (BlockTableRecord)trans.GetObject(spaceObjID, OpenMode.ForRead, false);
                     foreach (ObjectId objId in blockTableRecord)
                     {
                         DBObject obj = trans.GetObject(objId, OpenMode.ForRead);
@@ -1445,7 +1445,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                         {
                             continue;
                         }
-                        if (br.BlockName.ToUpper() != speaceName.ToUpper())
+                        if (br.BlockName.ToUpper() != spaceName.ToUpper())
                         {
                             continue;
                         }
@@ -1461,7 +1461,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                             strValues[attributeReference.Tag] = attributeReference.TextString;
                             strObjs[attributeReference.Tag.ToUpper()] = attributeReference.Clone();
                         }
-                        properyNames.Add(strValues, strObjs);
+                        propertyNames.Add(strValues, strObjs);
                         break;
                     }
                     trans.Commit();
@@ -1469,11 +1469,11 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
             }
             catch (Exception ex)
             {
-                properyNames = new Dictionary<Dictionary<string, string>, Dictionary<string, object>>();
+                propertyNames = new Dictionary<Dictionary<string, string>, Dictionary<string, object>>();
                 CommBase.WriteMessage(ex.Message);
 
             }
-            return properyNames;
+            return propertyNames;
         }
 
         /// <summary>
@@ -1490,10 +1490,10 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
         /// </summary>
         public Dictionary<ObjectId, Dictionary<string, object>> GetBlockStyle(Document doc, string blockName, bool IsLayout,bool DeleteHeader)
         {
-            string speaceName = string.Empty;
+            string spaceName = string.Empty;
             Database database = doc.Database;
-            ObjectId speaceObjID = GetSpeaceNameAndObjecid(doc.Database, ref speaceName);
-            Dictionary<ObjectId, Dictionary<string, object>> properyNames = new Dictionary<ObjectId, Dictionary<string, object>>();
+            ObjectId spaceObjID = GetSpaceNameAndObjectId(doc.Database, ref spaceName);
+            Dictionary<ObjectId, Dictionary<string, object>> propertyNames = new Dictionary<ObjectId, Dictionary<string, object>>();
             try
             {
                 using (Transaction trans = database.TransactionManager.StartTransaction())
@@ -1505,7 +1505,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                     {
                         return new Dictionary<ObjectId, Dictionary<string, object>>();
                     }
-                    BlockTableRecord blockTableRecord = (BlockTableRecord)trans.GetObject(speaceObjID, OpenMode.ForRead, false);
+                    BlockTableRecord blockTableRecord = (BlockTableRecord)trans.GetObject(spaceObjID, OpenMode.ForRead, false);
 
                     bool ishead = false;
                     foreach (ObjectId objId in blockTableRecord)
@@ -1520,7 +1520,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                         {
                             continue;
                         }
-                        if (br.BlockName.ToUpper() != speaceName.ToUpper())
+                        if (br.BlockName.ToUpper() != spaceName.ToUpper())
                         {
                             continue;
                         }
@@ -1551,18 +1551,18 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                             AttributeReference attributeReference = trans.GetObject(id, OpenMode.ForRead) as AttributeReference;
                             strValues[attributeReference.Tag.ToUpper()] = attributeReference.Clone();
                         }
-                        properyNames.Add(brkey, strValues);
+                        propertyNames.Add(brkey, strValues);
                     }
                     trans.Commit();
                 }
             }
             catch (Exception ex)
             {
-                properyNames = new Dictionary<ObjectId, Dictionary<string, object>>();
+                propertyNames = new Dictionary<ObjectId, Dictionary<string, object>>();
                 CommBase.WriteMessage(ex.Message);
 
             }
-            return properyNames;
+            return propertyNames;
         }
         /// <summary>
         /// 清除bom块
@@ -1574,8 +1574,8 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
 
         private bool ClearBlock(Document doc, string BlockName, bool KeepFirst)
         {
-            string speaceName = string.Empty;
-            ObjectId speaceObjID = GetSpeaceNameAndObjecid(doc.Database, ref speaceName);
+            string spaceName = string.Empty;
+            ObjectId spaceObjID = GetSpaceNameAndObjectId(doc.Database, ref spaceName);
             Database pDb = doc.Database;
             try
 
@@ -1591,7 +1591,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                         {
                             return false;
                         }
-                        BlockTableRecord blockTableRecord = trans.GetObject(speaceObjID, OpenMode.ForWrite, false) as BlockTableRecord;
+                        BlockTableRecord blockTableRecord = trans.GetObject(spaceObjID, OpenMode.ForWrite, false) as BlockTableRecord;
 
                         bool ishead = false;
                         foreach (ObjectId objId in blockTableRecord)
@@ -1606,12 +1606,12 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                             {
                                 continue;
                             }
-                            if (br.BlockName.ToUpper() != speaceName.ToUpper())
+                            if (br.BlockName.ToUpper() != spaceName.ToUpper())
                             {
                                 continue;
                             }
                             ObjectId brkey = br.ObjectId;
-                            if (br.BlockName.ToUpper() != speaceName.ToUpper())
+                            if (br.BlockName.ToUpper() != spaceName.ToUpper())
                             {
                                 continue;
                             }

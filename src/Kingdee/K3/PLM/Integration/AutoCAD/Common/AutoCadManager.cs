@@ -1051,51 +1051,44 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                 // heights above Pos, because row 1 reuses the existing block. For example, height
                 // 8 and Pos.Y 100 give row 3 at Y 116 in custom mode, or at 84 when Descend is
                 // set.
-                double Y = ((double)ListItemIndex * cadInfo.BomHeight) + point.Y;
-                int yang = ListItemIndex - 1;
+                double Y = (ListItemIndex * cadInfo.BomHeight) + point.Y;
+                int rowsBefore = ListItemIndex - 1;
                 if (IsCustomBlock)
                 {
-                    double Y1 = cadInfo.BomHeight * yang;
-                    Y = Y1 + point.Y;
+                    Y = cadInfo.BomHeight * rowsBefore + point.Y;
                 }
                 if (cadInfo.Descend)
                 {
-                    point = cadInfo.Pos;
                     Y = point.Y - (cadInfo.BomHeight * ListItemIndex);
                     if (IsCustomBlock)
                     {
-                        point = cadInfo.Pos;
-                        Y = point.Y - (cadInfo.BomHeight * yang);
+                        Y = point.Y - (cadInfo.BomHeight * rowsBefore);
                     }
                 }
                 // A start line of 0 means the column is unused. With SecondLine 20 in custom mode,
-                // row 21 gives EX = 0 and lands exactly on Pos2, and row 22 sits one height
+                // row 21 gives columnRow = 0 and lands exactly on Pos2, and row 22 sits one height
                 // further on.
                 if (cadInfo.SecondLine != 0 && ListItemIndex > cadInfo.SecondLine)
                 {
                     point = cadInfo.Pos2;
                     if (point.Z != -1)
                     {
-                        int EX = ListItemIndex - cadInfo.SecondLine;
+                        int columnRow = ListItemIndex - cadInfo.SecondLine;
                         if (IsCustomBlock)
                         {
-                            EX--;
+                            columnRow--;
                         }
-                        point = cadInfo.Pos2;
                         X = point.X;
-                        double Y1 = cadInfo.BomHeight * EX;
-                        point = cadInfo.Pos2;
-                        Y = Y1 + point.Y;
+                        Y = cadInfo.BomHeight * columnRow + point.Y;
                         if (cadInfo.Descend)
                         {
-                            point = cadInfo.Pos2;
-                            Y = point.Y - (cadInfo.BomHeight * EX);
+                            Y = point.Y - (cadInfo.BomHeight * columnRow);
                         }
                         // In non-custom mode the first row of a new column is preceded by a copy
                         // of the header, placed at the column's start point.
-                        if (EX == 1 && !IsCustomBlock)
+                        if (columnRow == 1 && !IsCustomBlock)
                         {
-                            InsertBOMBlockHead(doc, Header, new Point3d((point = cadInfo.Pos2).X, point.Y, 0), cadInfo.ScaleValue);
+                            InsertBOMBlockHead(doc, Header, new Point3d(point.X, point.Y, 0), cadInfo.ScaleValue);
                         }
                     }
                 }
@@ -1104,25 +1097,21 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                     point = cadInfo.Pos3;
                     if (point.Z != -1)
                     {
-                        int EX = ListItemIndex - cadInfo.ThirdLine;
+                        int columnRow = ListItemIndex - cadInfo.ThirdLine;
 
                         if (IsCustomBlock)
                         {
-                            EX--;
+                            columnRow--;
                         }
-                        point = cadInfo.Pos3;
                         X = point.X;
-                        double Y1 = cadInfo.BomHeight * EX;
-                        point = cadInfo.Pos3;
-                        Y = Y1 + point.Y;
+                        Y = cadInfo.BomHeight * columnRow + point.Y;
                         if (cadInfo.Descend)
                         {
-                            point = cadInfo.Pos3;
-                            Y = point.Y - (cadInfo.BomHeight * EX);
+                            Y = point.Y - (cadInfo.BomHeight * columnRow);
                         }
-                        if (EX == 1 && !IsCustomBlock)
+                        if (columnRow == 1 && !IsCustomBlock)
                         {
-                            InsertBOMBlockHead(doc, Header, new Point3d((point = cadInfo.Pos3).X, point.Y, 0), cadInfo.ScaleValue);
+                            InsertBOMBlockHead(doc, Header, new Point3d(point.X, point.Y, 0), cadInfo.ScaleValue);
                         }
                     }
                 }
@@ -1131,24 +1120,20 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                     point = cadInfo.Pos4;
                     if (point.Z != -1)
                     {
-                        int EX = ListItemIndex - cadInfo.FourLine;
+                        int columnRow = ListItemIndex - cadInfo.FourLine;
                         if (IsCustomBlock)
                         {
-                            EX--;
+                            columnRow--;
                         }
-                        point = cadInfo.Pos4;
                         X = point.X;
-                        double Y1 = cadInfo.BomHeight * EX;
-                        point = cadInfo.Pos4;
-                        Y = Y1 + point.Y;
+                        Y = cadInfo.BomHeight * columnRow + point.Y;
                         if (cadInfo.Descend)
                         {
-                            point = cadInfo.Pos4;
-                            Y = point.Y - (cadInfo.BomHeight * EX);
+                            Y = point.Y - (cadInfo.BomHeight * columnRow);
                         }
-                        if (EX == 1 && !IsCustomBlock)
+                        if (columnRow == 1 && !IsCustomBlock)
                         {
-                            InsertBOMBlockHead(doc, Header, new Point3d((point = cadInfo.Pos4).X, point.Y, 0), cadInfo.ScaleValue);
+                            InsertBOMBlockHead(doc, Header, new Point3d(point.X, point.Y, 0), cadInfo.ScaleValue);
                         }
                     }
                 }
@@ -1157,24 +1142,20 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                     point = cadInfo.Pos5;
                     if (point.Z != -1)
                     {
-                        int i = ListItemIndex - cadInfo.FiveLine;
+                        int columnRow = ListItemIndex - cadInfo.FiveLine;
                         if (IsCustomBlock)
                         {
-                            i--;
+                            columnRow--;
                         }
-                        point = cadInfo.Pos5;
                         X = point.X;
-                        double Y1 = cadInfo.BomHeight * i;
-                        point = cadInfo.Pos5;
-                        Y = Y1 + point.Y;
+                        Y = cadInfo.BomHeight * columnRow + point.Y;
                         if (cadInfo.Descend)
                         {
-                            point = cadInfo.Pos5;
-                            Y = point.Y - (cadInfo.BomHeight * i);
+                            Y = point.Y - (cadInfo.BomHeight * columnRow);
                         }
-                        if (i == 1 && !IsCustomBlock)
+                        if (columnRow == 1 && !IsCustomBlock)
                         {
-                            InsertBOMBlockHead(doc, Header, new Point3d((point = cadInfo.Pos5).X, point.Y, 0), cadInfo.ScaleValue);
+                            InsertBOMBlockHead(doc, Header, new Point3d(point.X, point.Y, 0), cadInfo.ScaleValue);
                         }
                     }
                 }
@@ -1185,9 +1166,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                     WriteBlockWithBlockid(doc, cadInfo.HeaderObjectid, kv.Key);
                 }
                 else { 
-                    Point3d pInsertPt;
-                    pInsertPt = default(Point3d);
-                    pInsertPt = new Point3d(X, Y, 0);
+                    Point3d pInsertPt = new Point3d(X, Y, 0);
 
                     ObjectId EntityID = InsertBlock(doc, this.CadBom, pInsertPt, cadInfo.ScaleValue);
                     WriteBlockWithBlockid(doc, EntityID, kv.Key);

@@ -899,17 +899,6 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                                                 // malformed. InsertBomBlock skips any column whose
                                                 // point has that Z. The text must be "x,y", and any
                                                 // parts after the second are ignored.
-                                                Point3d point = new Point3d(0, 0, -1);
-                                                string[] values = attributeReference.TextString.Split(new[] { ',' });
-                                                if (values.Length >= 2)
-                                                {
-                                                    double X = CommBase.TryToDouble(values[0]);
-                                                    double Y = CommBase.TryToDouble(values[1]);
-                                                    point = new Point3d(X, Y, 0);
-                                                }
-                                                res.Pos2 = point;
-                                                break;
-                                            case "BOMSTARTPOS3":
                                                 Point3d point2 = new Point3d(0, 0, -1);
                                                 string[] values2 = attributeReference.TextString.Split(new[] { ',' });
                                                 if (values2.Length >= 2)
@@ -918,9 +907,9 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                                                     double Y = CommBase.TryToDouble(values2[1]);
                                                     point2 = new Point3d(X, Y, 0);
                                                 }
-                                                res.Pos3 = point2;
+                                                res.Pos2 = point2;
                                                 break;
-                                            case "BOMSTARTPOS4":
+                                            case "BOMSTARTPOS3":
                                                 Point3d point3 = new Point3d(0, 0, -1);
                                                 string[] values3 = attributeReference.TextString.Split(new[] { ',' });
                                                 if (values3.Length >= 2)
@@ -929,7 +918,18 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                                                     double Y = CommBase.TryToDouble(values3[1]);
                                                     point3 = new Point3d(X, Y, 0);
                                                 }
-                                                res.Pos4 = point3;
+                                                res.Pos3 = point3;
+                                                break;
+                                            case "BOMSTARTPOS4":
+                                                Point3d point4 = new Point3d(0, 0, -1);
+                                                string[] values4 = attributeReference.TextString.Split(new[] { ',' });
+                                                if (values4.Length >= 2)
+                                                {
+                                                    double X = CommBase.TryToDouble(values4[0]);
+                                                    double Y = CommBase.TryToDouble(values4[1]);
+                                                    point4 = new Point3d(X, Y, 0);
+                                                }
+                                                res.Pos4 = point4;
                                                 break;
                                             case "BOMSTARTPOS5":
                                                 Point3d point5 = new Point3d(0, 0, -1);

@@ -182,7 +182,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                             return true;
                         ObjectIdCollection blockreferenceIDs = btr.GetBlockReferenceIds(true, true);
                         int indexOf = -1;
-                        int ListItemIndex = data.Count;
+                        int ListItemCount = data.Count;
 
                         foreach (ObjectId blockreferenceID in blockreferenceIDs)
                         {
@@ -194,7 +194,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                             }
                             // Advances the index only while dictionaries remain, which clamps it
                             // at the last one.
-                            if (indexOf + 1 < ListItemIndex)
+                            if (indexOf + 1 < ListItemCount)
                             {
                                 indexOf++;
                             }
@@ -204,8 +204,8 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                             foreach (ObjectId id in attributes)
                             {
                                 AttributeReference attributeReference = trans.GetObject(id, OpenMode.ForWrite) as AttributeReference;
-                                string key;
-                                if (attributeReference == null || !dic.TryGetValue(attributeReference.Tag, out key))
+                                string value;
+                                if (attributeReference == null || !dic.TryGetValue(attributeReference.Tag, out value))
                                 {
                                     continue;
                                 }
@@ -215,7 +215,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                                     // only a guard in case it comes back read-only.
                                     attributeReference.UpgradeOpen();
                                 }
-                                attributeReference.TextString = key;
+                                attributeReference.TextString = value;
                             }
                         }
                         trans.Commit();
@@ -370,14 +370,14 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                                     {
                                         continue;
                                     }
-                                    string key;
-                                    if (attributeReference == null || !dicdata.TryGetValue(attributeReference.Tag, out key))
+                                    string value;
+                                    if (attributeReference == null || !dicdata.TryGetValue(attributeReference.Tag, out value))
                                     {
                                         continue;
                                     }
                                     // Unchanged values are skipped, so they neither alter the text
                                     // width nor reach the Xrecord.
-                                    if (!attributeReference.TextString.Equals(key))
+                                    if (!attributeReference.TextString.Equals(value))
                                     {
 
                                         if (!attributeReference.IsWriteEnabled)
@@ -395,14 +395,14 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                                             // the width factor becomes 20 / 26.8 ≈ 0.75. Text that
                                             // already fits keeps its existing width factor, and
                                             // the factor is never widened back.
-                                            double olength = attributeReference.Height * 0.767 * key.Length;
+                                            double olength = attributeReference.Height * 0.767 * value.Length;
                                             double nwidth = widths[attributeReference.Tag];
                                             if(olength>nwidth)
                                                 attributeReference.WidthFactor = nwidth / olength;
                                         }
-                                        attributeReference.TextString = key;
+                                        attributeReference.TextString = value;
 
-                                        resDic[attributeReference.Tag] = key;
+                                        resDic[attributeReference.Tag] = value;
                                     }
 
                                 }
@@ -973,8 +973,8 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
 
             // The styles must be captured before ClearBomBlock erases the rows they come from. They
             // are kept as copies, so they can still be read after their owners are gone.
-            Dictionary<ObjectId, Dictionary<string, object>> blockpropertywidth = GetBlockStyle(doc, this.CadBom, this.IsReadLayoutSpace);
-            if (blockpropertywidth.Count == 0)
+            Dictionary<ObjectId, Dictionary<string, object>> blockStyles = GetBlockStyle(doc, this.CadBom, this.IsReadLayoutSpace);
+            if (blockStyles.Count == 0)
             {
                 string Message = "无法获取明细表信息！可能不存在" + this.CadBom + "块！";
                 CommBase.WriteMessage(Message);
@@ -988,7 +988,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
 
             for (int i = 0; i < structs.Count; i++)
             {
-              Dictionary<string, object> styledic = blockpropertywidth.ElementAtOrDefault(i).Value;
+              Dictionary<string, object> styledic = blockStyles.ElementAtOrDefault(i).Value;
               if (styledic == null)
               {
                   styledic = new Dictionary<string, object>();
@@ -1269,14 +1269,14 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                         foreach (ObjectId id in attributes)
                         {
                             AttributeReference attributeReference = trans.GetObject(id, OpenMode.ForRead) as AttributeReference;
-                            string key = string.Empty;
+                            string value = string.Empty;
                             if (!attributeReference.IsWriteEnabled)
                             {
                                 attributeReference.UpgradeOpen();
                             }
-                            if (data.TryGetValue(attributeReference.Tag, out key))
+                            if (data.TryGetValue(attributeReference.Tag, out value))
                             {
-                                attributeReference.TextString = key;
+                                attributeReference.TextString = value;
                             }
                             else
                             {
@@ -1640,9 +1640,9 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
 
             try
             {
-                List<CadDataStruct> sss = new List<CadDataStruct>();
+                List<CadDataStruct> dataLst = new List<CadDataStruct>();
                 var data = this.GetTitleData(database, fullPath);
-                sss.Add(data);
+                dataLst.Add(data);
                 var datas = this.GetBomData(database);
                 if (datas.Count > 0)
                 {
@@ -1654,9 +1654,9 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                         CadFileRelation fileRelation = new CadFileRelation() { ChildId = item.Id, Seq = data.Child.Count + 1 };
                         data.Child.Add(fileRelation);
                     }
-                    sss.AddRange(datas);
+                    dataLst.AddRange(datas);
                 }
-                msgResult.ResultData = sss;
+                msgResult.ResultData = dataLst;
             }
             catch (Exception ex)
             {

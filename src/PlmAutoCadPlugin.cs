@@ -135,80 +135,69 @@ public class PlmAutoCadPlugin : IExtensionApplication
     [CommandMethod("ImportDoc")]  //导入文档
     public void ImportDoc()
     {
-        var t = new SocketClientManager();
-		t.ImportAndCheckInDoc(CadCommand.GCADImprot);
+        new SocketClientManager().ImportAndCheckInDoc(CadCommand.GCADImprot);
     }
 
     [CommandMethod("CheckInDoc")]    //检入文档
     public void CheckInDoc()
     {
-        var t =  new SocketClientManager();
-		t.ImportAndCheckInDoc(CadCommand.GCADCheckIn);
+        new SocketClientManager().ImportAndCheckInDoc(CadCommand.GCADCheckIn);
     }
 
     [CommandMethod("FindDoc")]   //查找文档
     public void FindDoc()
     {
-        var t = new SocketClientManager();
-        t.FindObject();
+        new SocketClientManager().FindObject();
     }
 
     [CommandMethod("ShowTitleEdit")]   //填写标题栏
     public void ShowTitleEdit()
     {
-        var t = new SocketClientManager();
-        t.ShowTitleEdit();
+        new SocketClientManager().ShowTitleEdit();
     }
 
     [CommandMethod("ShowBomEdit")]  //填写明细栏
     public void ShowBomEdit()
     {
-        var t = new SocketClientManager();
-        t.ShowBomEdit();
+        new SocketClientManager().ShowBomEdit();
 
     }
 
     [CommandMethod("ShowConfig")]     //自定义块名配置     
     public void ShowConfig()
     {
-        var t = new SocketClientManager();
-        t.ShowConfig();
+        new SocketClientManager().ShowConfig();
     }
 
     [CommandMethod("ShowA0")]     //加载A0图幅
     public void ShowA0()
     {
-        var t = new AutoCadManager();
-        t.OpenDwgTemplet("A0.dwt");
+        new AutoCadManager().OpenDwgTemplet("A0.dwt");
     }
 
     [CommandMethod("ShowA1")]    //加载A1图幅
     public void ShowA1()
     {
-        var t = new AutoCadManager();
-        t.OpenDwgTemplet("A1.dwt");
+        new AutoCadManager().OpenDwgTemplet("A1.dwt");
     }
 
     [CommandMethod("ShowA2")]     //加载A2图幅
     public void ShowA2()
     {
-        var t = new AutoCadManager();
-        t.OpenDwgTemplet("A2.dwt");
+        new AutoCadManager().OpenDwgTemplet("A2.dwt");
 
     }
 
     [CommandMethod("ShowA3")]    //加载A3图幅
     public void ShowA3()
     {
-        var t = new AutoCadManager();
-        t.OpenDwgTemplet("A3.dwt");
+        new AutoCadManager().OpenDwgTemplet("A3.dwt");
     }
 
     [CommandMethod("ShowA4")]    //加载A4图幅
     public void ShowA4()
     {
-        var t = new AutoCadManager();
-        t.OpenDwgTemplet("A4.dwt");
+        new AutoCadManager().OpenDwgTemplet("A4.dwt");
     }
 
     /// <summary>
@@ -227,8 +216,7 @@ public class PlmAutoCadPlugin : IExtensionApplication
                 CadDataModel tempData = (CadDataModel)CommBase.DicTitleData[UserName];
                 // Only the first record is written to the title block; an empty list throws, and
                 // the finally block still clears the entry.
-                CadDataStruct td = tempData.CadDataStructs[0];
-                cadManager.SaveTitleData(GrxCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument, td);
+                cadManager.SaveTitleData(GrxCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument, tempData.CadDataStructs[0]);
             }
         }
         catch (System.Exception)
@@ -395,15 +383,14 @@ public class PlmAutoCadPlugin : IExtensionApplication
     [CommandMethod("AddMaterial")]//添加下拉列表值
     public void AddMaterial()
     {
-        var t = new SocketClientManager();
-        t.AddMaterial();
+        new SocketClientManager().AddMaterial();
     }
 
 
     [CommandMethod("TestPLM")]
     public void TestPLM()
     {
-        var t1 = new AutoCadManager();
+        var cadManager = new AutoCadManager();
         var cadModel = new CadDataModel
         {
             CadType = CadType.费控,
@@ -412,19 +399,19 @@ public class PlmAutoCadPlugin : IExtensionApplication
 
         // Throws when the drawing holds no parts-list rows, naming the expected block in the
         // message.
-        var lt = t1.GetBomData(GrxCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Database);
-        if (lt.Count == 0)
+        var datas = cadManager.GetBomData(GrxCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Database);
+        if (datas.Count == 0)
         {
-            throw new System.Exception("无法获取明细表信息！可能不存在" + t1.CadBom + "块！");
+            throw new System.Exception("无法获取明细表信息！可能不存在" + cadManager.CadBom + "块！");
         }
-        cadModel.CadDataStructs = lt;
+        cadModel.CadDataStructs = datas;
 
-        cadModel.Param = t1.GetInfoData(GrxCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument);
+        cadModel.Param = cadManager.GetInfoData(GrxCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument);
         string str = JsonConvert.SerializeObject(cadModel);
         
         // The first row is skipped before writing back, unlike UpdateBomData, which writes every
         // record.
-        t1.SaveBomDataEx(GrxCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument, cadModel.CadDataStructs.Skip(1).ToList());
+        cadManager.SaveBomDataEx(GrxCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument, cadModel.CadDataStructs.Skip(1).ToList());
 
         Kingdee.K3.PLM.Integration.Common.Common.LogHelper.WriteLogToFile(str, @"C:\Program Files (x86)\Kingdee\K3Cloud\DeskClient\CAD\test.txt");
         

@@ -53,7 +53,7 @@ public class SocketCommonManager
         if(this.TcpClient!=null)
 		{
 		    this.TcpClient.Send(data);	
-            var d = new CadMegForm();
+            new CadMegForm();
         }
 		
 	}
@@ -63,7 +63,7 @@ public class SocketCommonManager
         if (this.TcpClient != null)
         {
             this.TcpClient.SendAsync(data);
-            var d = new CadMegForm();
+            new CadMegForm();
         }
 
     }

@@ -458,7 +458,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                 var arritems= item1.Split(new[] { ',' });
                 if(arritems.Length==2 && dic.ContainsKey(arritems[1]) && i < len - 2)
                 {
-                    arr[i + 2] = new TypedValue((int)arr[i + 2].TypeCode, dic[arritems[1]]);
+                    arr[i + 2] = new TypedValue(arr[i + 2].TypeCode, dic[arritems[1]]);
                 }
             }
 
@@ -484,7 +484,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                 if (arritems.Length==2 && arritems[1] == key && i < len - 2)
                 {
                     var arr = data.AsArray();
-                    arr[i + 2] = new TypedValue((int)arr[i + 2].TypeCode, value);
+                    arr[i + 2] = new TypedValue(arr[i + 2].TypeCode, value);
                     return new ResultBuffer(arr);
                 }
             }
@@ -976,8 +976,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
             Dictionary<ObjectId, Dictionary<string, object>> blockStyles = GetBlockStyle(doc, this.CadBom, this.IsReadLayoutSpace);
             if (blockStyles.Count == 0)
             {
-                string Message = "无法获取明细表信息！可能不存在" + this.CadBom + "块！";
-                CommBase.WriteMessage(Message);
+                CommBase.WriteMessage("无法获取明细表信息！可能不存在" + this.CadBom + "块！");
                 return;
             }
             ClearBomBlock(doc);
@@ -1015,8 +1014,7 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
             // are accepted.
             if ((sdata.Count - 1) != structs.Count)
             {
-                string msg = "不允许删除或者新增明细！";
-                CommBase.WriteMessage(msg);
+                CommBase.WriteMessage("不允许删除或者新增明细！");
                 return;
             }
 
@@ -1380,14 +1378,11 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                 return true;
             }
             ObjectId id = InsertBlock(doc, this.CadBom, point, ScaleVal);
-            using (Dictionary<Dictionary<string, string>, Dictionary<string, object>>.Enumerator enumerator = Header.GetEnumerator())
+            foreach (KeyValuePair<Dictionary<string, string>, Dictionary<string, object>> current in Header)
             {
-                if (enumerator.MoveNext())
-                {
-                    KeyValuePair<Dictionary<string, string>, Dictionary<string, object>> current = enumerator.Current;
-                    WriteBlockWithBlockid(doc, id, current.Key);
-                    WriteBlockStyleWithBlockid(doc, id, current.Value, ScaleVal);
-                }
+                WriteBlockWithBlockid(doc, id, current.Key);
+                WriteBlockStyleWithBlockid(doc, id, current.Value, ScaleVal);
+                break;
             }
             return true;
         }

@@ -64,8 +64,8 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
 
                     // Wire format: the model as JSON in UTF-8 bytes. TcpClient_ReceiveCompleted
                     // decodes replies the same way.
-                    var xml = JsonConvert.SerializeObject(cadDataModel);//序列化对象
-                    var data = System.Text.Encoding.UTF8.GetBytes(xml);
+                    var json = JsonConvert.SerializeObject(cadDataModel);//序列化对象
+                    var data = System.Text.Encoding.UTF8.GetBytes(json);
                     Send(data);
                 }
             }
@@ -98,26 +98,26 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                     var doc = Application.DocumentManager.MdiActiveDocument;
                     // Attributes are read before the save is queued. SendStringToExecute only
                     // queues "_qsave", so the data sent is what the drawing holds in memory.
-                    MessageResult receive = AutoCadManager.ReadCadPropertyInfo(doc.Database, doc.Name);
+                    MessageResult messageResult = AutoCadManager.ReadCadPropertyInfo(doc.Database, doc.Name);
                     //保存文件
                     doc.SendStringToExecute("_qsave ", true, false, true);
-                    if (receive.IsSuccess)
+                    if (messageResult.IsSuccess)
                     {
                         var cadDataModel = new CadDataModel()
                         {
                             CadType = CadType.K3PLM,
                         };
-                        cadDataModel.CadDataStructs = receive.ResultData;
+                        cadDataModel.CadDataStructs = messageResult.ResultData;
                         // Unlike FindObject, check-in asks for virtual names.
                         cadDataModel.IsGenerateVirtualName = true;
                         cadDataModel.CadCommand = command;
-                        var xml = JsonConvert.SerializeObject(cadDataModel);//序列化对象
-                        var data = System.Text.Encoding.UTF8.GetBytes(xml);
+                        var json = JsonConvert.SerializeObject(cadDataModel);//序列化对象
+                        var data = System.Text.Encoding.UTF8.GetBytes(json);
                         Send(data);
                     }
                     else
                     {
-                        CommBase.WriteMessage(receive.Message);
+                        CommBase.WriteMessage(messageResult.Message);
                     }
                     #endregion
                 }
@@ -147,8 +147,8 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                     };
                     var doc = Application.DocumentManager.MdiActiveDocument;
                     cadDataModel.CadDataStructs = new System.Collections.Generic.List<CadDataStruct>() { AutoCadManager.GetTitleData(doc.Database, doc.Name) };
-                    var xml = JsonConvert.SerializeObject(cadDataModel);//序列化对象
-                    var data = System.Text.Encoding.UTF8.GetBytes(xml);
+                    var json = JsonConvert.SerializeObject(cadDataModel);//序列化对象
+                    var data = System.Text.Encoding.UTF8.GetBytes(json);
                     // Sent asynchronously. The edited title data comes back through
                     // TcpClient_ReceiveCompleted.
                     SendAsync(data);
@@ -190,8 +190,8 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                     // rows.
                     cadDataModel.Param = AutoCadManager.GetInfoData(Application.DocumentManager.MdiActiveDocument);
                     #endregion
-                    var xml = JsonConvert.SerializeObject(cadDataModel);//序列化对象
-                    var data = System.Text.Encoding.UTF8.GetBytes(xml);
+                    var json = JsonConvert.SerializeObject(cadDataModel);//序列化对象
+                    var data = System.Text.Encoding.UTF8.GetBytes(json);
                     SendAsync(data);
                 }
             }
@@ -217,8 +217,8 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                         CadCommand = CadCommand.BomSet
                     };
 
-                    var xml = JsonConvert.SerializeObject(cadDataModel);//序列化对象
-                    var data = System.Text.Encoding.UTF8.GetBytes(xml);
+                    var json = JsonConvert.SerializeObject(cadDataModel);//序列化对象
+                    var data = System.Text.Encoding.UTF8.GetBytes(json);
                     SendAsync(data);
                 }
             }
@@ -242,8 +242,8 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                         CadCommand = CadCommand.Material
                     };
 
-                    var xml = JsonConvert.SerializeObject(cadDataModel);//序列化对象
-                    var data = System.Text.Encoding.UTF8.GetBytes(xml);
+                    var json = JsonConvert.SerializeObject(cadDataModel);//序列化对象
+                    var data = System.Text.Encoding.UTF8.GetBytes(json);
                     Send(data);
                 }
             }

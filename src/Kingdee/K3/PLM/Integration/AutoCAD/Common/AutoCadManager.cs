@@ -1330,12 +1330,11 @@ namespace Kingdee.K3.PLM.Integration.AutoCAD.Common
                         BlockTableRecord owner = acTrans.GetObject(spaceObjID, OpenMode.ForWrite) as BlockTableRecord;
                         returnID = owner.AppendEntity(newBr);
                         acTrans.AddNewlyCreatedDBObject(newBr, true);
-                        BlockTableRecordEnumerator blockenu = btr.GetEnumerator();
                         if (btr.HasAttributeDefinitions)
                         {
-                            while (blockenu.MoveNext())
+                            foreach (ObjectId objId in btr)
                             {
-                                DBObject obj = acTrans.GetObject(blockenu.Current, OpenMode.ForWrite);
+                                DBObject obj = acTrans.GetObject(objId, OpenMode.ForWrite);
                                 AttributeReference acAttrReferece = new AttributeReference();
 
                                 if (typeof(AttributeDefinition) == obj.GetType())
